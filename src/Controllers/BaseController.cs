@@ -1,0 +1,16 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Optimizely.Cms.Cmp.Publishing.Problems;
+
+namespace Optimizely.Cms.Cmp.Publishing.Controllers;
+
+/// <summary>
+/// Every derived controller needs the "orchestrate-scheme" authentication, and exceptions are
+/// turned into problem details.
+/// </summary>
+[ApiController]
+[Authorize(AuthenticationSchemes = "orchestrate-scheme")]
+[TypeFilter(typeof(ProblemDetailsExceptionFilter))]
+public class BaseController : Controller
+{
+}
