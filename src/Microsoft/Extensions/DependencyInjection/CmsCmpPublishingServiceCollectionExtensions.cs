@@ -14,7 +14,6 @@ using Optimizely.Cms.Cmp.Publishing.Security;
 using Optimizely.Cms.DependencyInjection;
 using Optimizely.Cms.Preview1.Security;
 using EPiServer.Authorization;
-using EPiServer.Shell.Navigation;
 using EPiServer.Shell.Modules;
 
 // ReSharper disable once CheckNamespace
