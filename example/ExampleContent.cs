@@ -48,7 +48,7 @@ public static class ExampleContent
         ContentGuid = guid,
         ContentLink = version ?? ContentReference.EmptyReference,
         Name = name,
-        ParentLink = parent.ToReferenceWithoutVersion(),
+        ParentLink = parent,
         Language = language,
         ContentTypeID = PageType,
         Property = { ["Heading"] = new(heading), ["CmpTrackingPixel"] = new(null) }

@@ -85,6 +85,7 @@ public class ContentStore : IContentRepository, IContentEvents, IStatusTransitio
     public ContentReference Save(IContent content, SaveAction action)
     {
         var data = (BasicContent)((Data.Entity.IReadOnly)content).CreateWritableClone();
+        data.ParentLink = data.ParentLink.ToReferenceWithoutVersion();
         var next = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut;
         StatusTransition transition;
         lock (_versions)
