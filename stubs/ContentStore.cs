@@ -45,7 +45,7 @@ public class ContentStore : IContentRepository, IContentEvents, IStatusTransitio
         return content is not null;
     }
 
-    private ContentReference Find(Guid contentGuid)
+    private ContentReference LinkOf(Guid contentGuid)
     {
         lock (_versions)
         {
@@ -53,9 +53,9 @@ public class ContentStore : IContentRepository, IContentEvents, IStatusTransitio
         }
     }
 
-    public bool TryGet<T>(Guid contentGuid, [MaybeNullWhen(false)] out T content) where T : IContentData => As(Lookup(Find(contentGuid), null), out content);
+    public bool TryGet<T>(Guid contentGuid, [MaybeNullWhen(false)] out T content) where T : IContentData => As(Lookup(LinkOf(contentGuid), null), out content);
 
-    public bool TryGet<T>(Guid contentGuid, CultureInfo language, [MaybeNullWhen(false)] out T content) where T : IContentData => As(Lookup(Find(contentGuid), language), out content);
+    public bool TryGet<T>(Guid contentGuid, CultureInfo language, [MaybeNullWhen(false)] out T content) where T : IContentData => As(Lookup(LinkOf(contentGuid), language), out content);
 
     public bool TryGet<T>(ContentReference contentLink, [MaybeNullWhen(false)] out T content) where T : IContentData => As(Lookup(contentLink, null), out content);
 
@@ -131,7 +131,7 @@ public class ContentStore : IContentRepository, IContentEvents, IStatusTransitio
     public PermanentLinkMap? Find(ContentReference contentReference) =>
         TryGet<IContent>(contentReference.ToReferenceWithoutVersion(), out var content) ? new(content.ContentGuid, contentReference.ToReferenceWithoutVersion()) : null;
 
-    PermanentLinkMap? IPermanentLinkMapper.Find(Guid guid) =>
+    public PermanentLinkMap? Find(Guid guid) =>
         TryGet<IContent>(guid, out var content) ? new(guid, content.ContentLink.ToReferenceWithoutVersion()) : null;
 
     public IEnumerable<ContentVersion> List(ContentReference contentLink)

@@ -37,7 +37,7 @@ public static class CmsStandInExtensions
     public static IServiceCollection AddCmsStandIn(this IServiceCollection services)
     {
         services.AddHttpContextAccessor();
-        foreach (var type in new[] { typeof(ContentStore), typeof(CmsSetup), typeof(ContentAccess), typeof(PageUrls) })
+        foreach (var type in new[] { typeof(ContentStore), typeof(CmsSetup), typeof(ContentAccess), typeof(PageUrls), typeof(SynchronizingUserService) })
         {
             services.AddSingleton(type);
             foreach (var service in type.GetInterfaces())
@@ -51,8 +51,6 @@ public static class CmsStandInExtensions
             .AddSingleton<ContentAssetHelper>()
             .AddSingleton<EditUrlResolver>()
             .AddSingleton<UIDescriptorRegistry>()
-            .AddSingleton<SynchronizingUserService>()
-            .AddSingleton<ISynchronizingUserService>(provider => provider.GetRequiredService<SynchronizingUserService>())
             .AddSingleton<IContentReferenceModelCreator, ContentReferenceModelCreator>()
             .AddSingleton<CmpServerStandIn>()
             .AddSingleton(provider => provider.GetRequiredService<IOptions<ProtectedModuleOptions>>().Value)
