@@ -86,7 +86,7 @@ public class ContentStore : IContentRepository, IContentEvents, IStatusTransitio
     {
         var data = (BasicContent)((Data.Entity.IReadOnly)content).CreateWritableClone();
         data.ParentLink = data.ParentLink.ToReferenceWithoutVersion();
-        var next = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut;
+        var next = StatusAfter(action);
         StatusTransition transition;
         lock (_versions)
         {
@@ -120,12 +120,14 @@ public class ContentStore : IContentRepository, IContentEvents, IStatusTransitio
 
     public void Publish(IContent content) => Save(Get<IContent>(content.ContentLink), SaveAction.Publish);
 
+    private static VersionStatus StatusAfter(SaveAction action) => action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut;
+
     public StatusTransition Evaluate(IContent content, SaveAction action)
     {
         var status = ((IVersionable)content).Status;
-        return action.HasFlag(SaveAction.Publish) && status == VersionStatus.Published
+        return StatusAfter(action) == VersionStatus.Published && status == VersionStatus.Published
             ? StatusTransition.Invalid
-            : new StatusTransition(status, action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut);
+            : new StatusTransition(status, StatusAfter(action));
     }
 
     public PermanentLinkMap? Find(ContentReference contentReference) =>
