@@ -26,6 +26,8 @@ public class ProjectsTests
 
         Assert.Equal(200, await client.Status($"/api/orchestrate/projects/{id}/items", HttpMethod.Post,
             new { id = 0, contentId = ExampleHost.Article, versionId = 6, language = "sv" }));
+        Assert.Equal(400, await client.Status($"/api/orchestrate/projects/{id}/items", HttpMethod.Post,
+            new { id = 0, contentId = Guid.NewGuid(), versionId = 6, language = "sv" }));
         var item = (await client.Json($"/api/orchestrate/projects/{id}/items")).EnumerateArray().Single();
         Assert.Equal(ExampleHost.Article, item.GetProperty("contentId").GetString());
         Assert.Equal(6, item.GetProperty("versionId").GetInt32());

@@ -77,7 +77,9 @@ public class ProjectsController : BaseController
     {
         // Turns the Guid back into a content ID, then pins it to the requested version; VersionId
         // becomes the WorkID.
-        var contentId = _linkMapper.Find(item.ContentId).ContentReference;
+        var contentId = _linkMapper.Find(item.ContentId)?.ContentReference;
+        if (contentId is null)
+            return BadRequest();
         var contentVersionReference = new ContentReference(contentId.ID, item.VersionId);
         _projectsRepository.SaveItems(new[]
         {

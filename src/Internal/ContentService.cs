@@ -201,8 +201,8 @@ namespace Optimizely.Cms.Cmp.Publishing.Internal
                         // A failed save is logged and not rethrown, so the caller's request still
                         // succeeds.
                         _logger.LogWarning(
-                            $"Cannot update Cmp Tracking Pixel for the content: {content.ContentLink}."
-                            , ex);
+                            ex,
+                            $"Cannot update Cmp Tracking Pixel for the content: {content.ContentLink}.");
                     }
                 }
             }
