@@ -25,7 +25,7 @@ internal class AssetsPreviewUrlHandler
         _accessTokenProvider = accessTokenProvider;
     }
 
-    public void Handle(UrlGeneratorEventArgs agrs)
+    public void Handle(UrlGeneratorEventArgs args)
     {
         // Tokens are only added while the current request itself carries a preview token, so
         // ordinary requests generate unchanged URLs.
@@ -34,8 +34,8 @@ internal class AssetsPreviewUrlHandler
             return;
         }
 
-        var content = agrs.Context.ContentLink;
-        if (ContentReference.IsNullOrEmpty(content))
+        var contentLink = args.Context.ContentLink;
+        if (ContentReference.IsNullOrEmpty(contentLink))
         {
             return;
         }
@@ -43,24 +43,24 @@ internal class AssetsPreviewUrlHandler
         // Only edit mode gets tokens; view and preview modes keep plain links.
         if (_contextModeResolver.CurrentMode == ContextMode.Edit)
         {
-            var contentReference = _contentLoader.Get<IContent>(content);
-            if (contentReference is null)
+            var content = _contentLoader.Get<IContent>(contentLink);
+            if (content is null)
             {
                 return;
             }
             // Only media assets receive tokens; pages and blocks are left alone.
-            if (contentReference is not IContentMedia)
+            if (content is not IContentMedia)
             {
                 return;
             }
 
             // The token is bound to this content link and expires after the configured timeout.
-            var token = _accessTokenProvider.GetPreviewToken(contentReference.ContentLink);
+            var token = _accessTokenProvider.GetPreviewToken(content.ContentLink);
 
-            agrs.Context.Url.QueryCollection[PreviewAccessTokenProvider.QueryStringName] = Uri.EscapeDataString(token);
+            args.Context.Url.QueryCollection[PreviewAccessTokenProvider.QueryStringName] = Uri.EscapeDataString(token);
             // Each URL holds a fresh, time-limited token, so it must not be served from the URL
             // cache.
-            agrs.IsCacheable = false;
+            args.IsCacheable = false;
         }
     }
 }
