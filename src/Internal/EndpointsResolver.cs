@@ -61,7 +61,7 @@ namespace Optimizely.Cms.Cmp.Publishing.Internal
 		{
 			// GetCultureInfo throws for an unknown language name before any URL is built.
 			var editUrl = _editUrlResolver.GetEditViewUrl(contentReference, new EditUrlArguments { Language = CultureInfo.GetCultureInfo(lang), ForceEditHost = true, ForceHost = true });
-			var preview1Url = GetPreviewUrlWithToken(contentReference, lang, projectId);
+			var previewUrl = GetPreviewUrlWithToken(contentReference, lang, projectId);
 			var publicUrl = _urlResolver.GetUrl(contentReference, lang, _publicArguments);
 			// Only the scheme, host and path of the edit URL are kept. Its query is dropped
 			// because context, language and project are added again.
@@ -77,7 +77,7 @@ namespace Optimizely.Cms.Cmp.Publishing.Internal
 
 			return new EndpointsModel(
 				publicUrl,
-				preview1Url.ToString(),
+				previewUrl,
 				editCmsBackendUrl,
 				editCmsNewBackendUrl);
 		}
@@ -128,7 +128,7 @@ namespace Optimizely.Cms.Cmp.Publishing.Internal
             var decodedQuery = QueryHelpers.ParseQuery(uri.Query);
 
             if (projectId is not null)
-                decodedQuery["epiprojects"] = projectId.ToString(CultureInfo.InvariantCulture);
+                decodedQuery["epiprojects"] = projectId;
 
             // The token is escaped here and then encoded again by QueryBuilder. A reader has to
             // decode it twice.
