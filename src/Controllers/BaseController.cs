@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Optimizely.Cms.Cmp.Publishing.Problems;
+using Optimizely.Cms.Cmp.Publishing.Security;
 
 namespace Optimizely.Cms.Cmp.Publishing.Controllers;
 
@@ -9,7 +10,7 @@ namespace Optimizely.Cms.Cmp.Publishing.Controllers;
 /// turned into problem details.
 /// </summary>
 [ApiController]
-[Authorize(AuthenticationSchemes = "orchestrate-scheme")]
+[Authorize(AuthenticationSchemes = SecurityDefaults.AuthenticationScheme)]
 [TypeFilter(typeof(ProblemDetailsExceptionFilter))]
 public class BaseController : Controller
 {

@@ -24,7 +24,7 @@ internal class ConfigureAuthentication : IPostConfigureOptions<JwtBearerOptions>
     {
         // Every named JwtBearerOptions instance passes through here; only "orchestrate-scheme" is
         // changed.
-        if (!string.Equals(name, "orchestrate-scheme", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(name, SecurityDefaults.AuthenticationScheme, StringComparison.OrdinalIgnoreCase))
         {
             // Not our authentication scheme
             return;
@@ -46,10 +46,10 @@ internal class ConfigureAuthentication : IPostConfigureOptions<JwtBearerOptions>
             ValidateIssuer = true,
             ValidateIssuerSigningKey = true,
             ValidateLifetime = true,
-            ValidAudience = "opti-content-api",
-            ValidIssuer = "opti-content-api",
-            NameClaimType = "name",
-            RoleClaimType = "role"
+            ValidAudience = SecurityDefaults.OauthJwtAudience,
+            ValidIssuer = SecurityDefaults.OauthJwtIssuer,
+            NameClaimType = SecurityDefaults.NameClaimType,
+            RoleClaimType = SecurityDefaults.RoleClaimType
         };
     }
 }

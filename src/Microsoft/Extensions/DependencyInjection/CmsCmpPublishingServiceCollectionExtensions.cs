@@ -63,8 +63,8 @@ namespace Microsoft.Extensions.DependencyInjection
             {
                 // This role must match the one given to preview link users, or signed links would
                 // not pass the preview and edit checks.
-                ops.PreviewRoles.Add("ContentMarketingPlatformPreviewTokens");
-                ops.EditRoles.Add("ContentMarketingPlatformPreviewTokens");
+                ops.PreviewRoles.Add(PreviewAccessTokenProvider.CmpPreviewRole);
+                ops.EditRoles.Add(PreviewAccessTokenProvider.CmpPreviewRole);
             });
 
             services.Configure<ProtectedModuleOptions>(pm =>

@@ -39,14 +39,14 @@ namespace Microsoft.Extensions.DependencyInjection
             // requests pass through unchanged.
             app.Use(async (context, next) =>
             {
-                if (context.Request.Query.ContainsKey("cmp_preview") &&
+                if (context.Request.Query.ContainsKey(PreviewAccessTokenProvider.QueryStringName) &&
                     context.Request.Method ==  HttpMethod.Get.ToString())
                 {
                     var tokenProvider = context.RequestServices.GetRequiredService<PreviewAccessTokenProvider>();
                     // The token is checked against the content resolved for this route, so a link
                     // signed for one page cannot open another.
                     var contentRouteHelper = context.RequestServices.GetRequiredService<IContentRouteHelper>();
-                    var protectedToken = context.Request.Query["cmp_preview"];
+                    var protectedToken = context.Request.Query[PreviewAccessTokenProvider.QueryStringName];
                     if (tokenProvider.IsValidPreviewToken(contentRouteHelper.ContentLink, protectedToken) == false)
                     {
                         context.Response.StatusCode = 403;
@@ -65,7 +65,7 @@ namespace Microsoft.Extensions.DependencyInjection
                     var identity = new ClaimsIdentity(new GenericIdentity(client.ClientId));
                     // Gives the request the role that CmsPolicyOptions accepts for preview and
                     // edit.
-                    identity.AddClaim(new Claim(identity.RoleClaimType, "ContentMarketingPlatformPreviewTokens"));   // map this client to some roles
+                    identity.AddClaim(new Claim(identity.RoleClaimType, PreviewAccessTokenProvider.CmpPreviewRole));   // map this client to some roles
                     context.User = new ClaimsPrincipal(identity);
 
 
