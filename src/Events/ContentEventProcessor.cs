@@ -19,7 +19,7 @@ internal class ContentEventProcessor
 {
     private readonly IContentRepository _contentRepository;
     private readonly ProjectRepository _projectRepository;
-    private readonly IHttpContextAccessor _httpContext;
+    private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly AncestorReferencesLoader _ancestorReferencesLoader;
 
     private readonly ICmpClient _cmpClient;
@@ -27,11 +27,11 @@ internal class ContentEventProcessor
     private readonly EndpointsResolver _endpointsResolver;
     private readonly Lazy<ContentReference> _contentAssetFolder;
 
-    public ContentEventProcessor(IContentRepository contentRepository, ProjectRepository projectRepository, IHttpContextAccessor httpContext, ContentRootRepository contentRoots, AncestorReferencesLoader ancestorReferencesLoader, ICmpClient cmpClient, ILogger<ContentEventProcessor> log, EndpointsResolver endpointsResolver)
+    public ContentEventProcessor(IContentRepository contentRepository, ProjectRepository projectRepository, IHttpContextAccessor httpContextAccessor, ContentRootRepository contentRoots, AncestorReferencesLoader ancestorReferencesLoader, ICmpClient cmpClient, ILogger<ContentEventProcessor> log, EndpointsResolver endpointsResolver)
     {
         _contentRepository = contentRepository;
         _projectRepository = projectRepository;
-        _httpContext = httpContext;
+        _httpContextAccessor = httpContextAccessor;
         _ancestorReferencesLoader = ancestorReferencesLoader;
         _cmpClient = cmpClient;
         _log = log;
@@ -87,7 +87,7 @@ internal class ContentEventProcessor
     {
         ArgumentNullException.ThrowIfNull(content);
 
-        if (RequireHttpContext && _httpContext.HttpContext is null)
+        if (RequireHttpContext && _httpContextAccessor.HttpContext is null)
         {
             // HTTP context is required when generating a preview token but unfortunately
             // this event can also target to scheduled jobs such as
@@ -114,7 +114,7 @@ internal class ContentEventProcessor
 
         // The CMP task id is the project Alias. The numeric project ID is used only for the
         // preview token.
-        var projectId = project.Alias;
+        var taskId = project.Alias;
 
         // The assets folder is loaded lazily on the first event and cached. PublicationOnly lets
         // concurrent first calls each load it, but all of them then see one stored result.
@@ -126,7 +126,7 @@ internal class ContentEventProcessor
         }
 
         var previewUrlToken = _endpointsResolver.GetPreviewUrlWithToken(content.ContentLink, item.Language.Name, project.ID.ToString(CultureInfo.InvariantCulture));
-        var eventUrl = $"tasks/{projectId}/cms-contents/{content.ContentGuid:N}/handle-event";
+        var eventUrl = $"tasks/{taskId}/cms-contents/{content.ContentGuid:N}/handle-event";
 
         var body = new
         {
