@@ -19,7 +19,7 @@ public class ProjectsController : BaseController
     private readonly ProjectRepository _projectsRepository;
     private readonly IPermanentLinkMapper _linkMapper;
 
-    public ProjectsController(ProjectRepository projectsRepository, EPiServer.Web.IPermanentLinkMapper linkMapper)
+    public ProjectsController(ProjectRepository projectsRepository, IPermanentLinkMapper linkMapper)
     {
         _projectsRepository = projectsRepository;
         _linkMapper = linkMapper;
@@ -77,10 +77,10 @@ public class ProjectsController : BaseController
     {
         // Turns the Guid back into a content ID, then pins it to the requested version; VersionId
         // becomes the WorkID.
-        var contentId = _linkMapper.Find(item.ContentId)?.ContentReference;
-        if (contentId is null)
+        var contentLink = _linkMapper.Find(item.ContentId)?.ContentReference;
+        if (contentLink is null)
             return BadRequest();
-        var contentVersionReference = new ContentReference(contentId.ID, item.VersionId);
+        var contentVersionReference = new ContentReference(contentLink.ID, item.VersionId);
         _projectsRepository.SaveItems(new[]
         {
             new ProjectItem()
