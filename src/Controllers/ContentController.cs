@@ -360,9 +360,6 @@ public class ContentController : BaseController
     /// </summary>
     private ContentVersion GetMasterLanguageContentVersion(ContentReference contentLink)
     {
-        var versions = _contentVersionRepository.List(contentLink);
-        var masterLanguageVersion = versions.FirstOrDefault(v => v.IsMasterLanguageBranch);
-
-        return masterLanguageVersion;
+        return _contentVersionRepository.List(contentLink).FirstOrDefault(v => v.IsMasterLanguageBranch);
     }
 }
