@@ -132,7 +132,7 @@ namespace Optimizely.Cms.Cmp.Publishing.Internal
 
             // The token is escaped here and then encoded again by QueryBuilder. A reader has to
             // decode it twice.
-            decodedQuery["cmp_preview"] = Uri.EscapeDataString(encodedAccessToken);
+            decodedQuery[PreviewAccessTokenProvider.QueryStringName] = Uri.EscapeDataString(encodedAccessToken);
 
             var queryBuilder = new QueryBuilder(decodedQuery);
 
